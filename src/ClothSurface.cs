@@ -25,6 +25,27 @@ internal sealed class ClothSurface : IDisposable
     private readonly SurfaceSolve.Segment[] arms, legs;
     private bool dirty, disposed;
 
+    internal ClothSurface(SkinnedMeshRenderer render, Animator animator)
+    {
+        this.render = render;
+        original = render.sharedMesh; working = UnityEngine.Object.Instantiate(original);
+        rest = original.vertices; vertices = original.vertices; weights = original.boneWeights;
+        bind = original.bindposes; skin = new Matrix4x4[bind.Length]; bones = render.bones;
+        // In the order that Frame reads them.
+        joint = new[] {
+            HumanBodyBones.LeftUpperArm, HumanBodyBones.LeftLowerArm, HumanBodyBones.LeftHand,
+            HumanBodyBones.RightUpperArm, HumanBodyBones.RightLowerArm, HumanBodyBones.RightHand,
+            HumanBodyBones.LeftUpperLeg, HumanBodyBones.LeftLowerLeg, HumanBodyBones.LeftFoot,
+            HumanBodyBones.RightUpperLeg, HumanBodyBones.RightLowerLeg, HumanBodyBones.RightFoot,
+            HumanBodyBones.Hips, HumanBodyBones.UpperChest }.Select(animator.GetBoneTransform).ToArray();
+        avatar = animator.transform;
+        // UV channel 2 masks the cloth: x leg cloth, y arm cloth, z boot, w left.
+        mask = new List<Vector4>(); original.GetUVs(2, mask);
+        cloth = Enumerable.Range(0, mask.Count).Where(i => Mathf.Max(mask[i].x, mask[i].y) > .08f).ToList();
+        boots = Enumerable.Range(0, mask.Count).Where(i => mask[i].z > .5f).ToList();
+        arms = new SurfaceSolve.Segment[4]; legs = new SurfaceSolve.Segment[4];
+    }
+
     internal int Frame()
     {
         if (disposed || !render || !render.enabled || !render.gameObject.activeInHierarchy) return 0;

@@ -49,7 +49,7 @@ internal sealed class DressContact
     /// Moves p along outward, flattened across the segment, onto the capsule surface. Example:
     /// offset 0.03 along that direction with radius 0.077 moves it 0.047.
     /// </summary>
-    private static Vector3 Outside(Vector3 p, Vector3 start, Vector3 end, float radius, Vector3 outward)
+    internal static Vector3 Outside(Vector3 p, Vector3 start, Vector3 end, float radius, Vector3 outward)
     {
         var segment = end - start;
         var nearest = start + segment * Mathf.Clamp01(Vector3.Dot(p - start, segment) / Mathf.Max(segment.sqrMagnitude, 1e-8f));
