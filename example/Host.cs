@@ -34,7 +34,7 @@ public static class Host
     }
 
     public static Transform[] Anchors(GameObject model, string prefix) => model.GetComponentsInChildren<Transform>().Where(t => t.name.StartsWith(prefix)).ToArray();
-    static Transform Rest(Transform anchor) => Anchors(Prefab, anchor.name)[0];
+    public static Transform Rest(Transform anchor) => Anchors(Prefab, anchor.name)[0];
     public static float Moved(Transform anchor) => (anchor.localPosition - Rest(anchor).localPosition).magnitude;
     public static float Turned(Transform anchor) => Quaternion.Angle(anchor.localRotation, Rest(anchor).localRotation);
     public static Transform Tip(Transform anchor, int depth) => depth == 0 ? anchor : Tip(anchor.GetChild(0), depth - 1);
@@ -100,7 +100,7 @@ public static class Host
             var arm = Bone(side + "UpperArm", chest, sx * .2f, 0, 0);
             Bone(side + "Hand", Bone(side + "LowerArm", arm, 0, -.28f, 0), 0, -.25f, 0);
             bones.Add(Bone(side + "Foot", Bone(side + "LowerLeg", Bone(side + "UpperLeg", hips, sx * .1f, -.05f, 0), 0, -.45f, 0), 0, -.42f, 0));
-            foreach (var (index, x, z) in new[] { ("01", .2f, .06f), ("04", .27f, .03f), ("07", .27f, -.03f), ("10", .2f, -.06f) })
+            foreach (var (index, x, z) in new[] { ("01", .2f, -.06f), ("04", .27f, .03f), ("07", .27f, -.03f), ("10", .2f, .06f) })
                 Chain(Bone($"FR_MantleAnchor_{side[0]}_{index}", chest, sx * x, .04f, z), 3, new Vector3(0, -.07f, 0));
             for (int i = 0; i < 3; i++)
             {

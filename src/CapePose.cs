@@ -77,7 +77,7 @@ internal sealed class CapePose
         // coincide or the spine lies along the shoulder line.
         if (axis.sqrMagnitude < .9f || spine.sqrMagnitude < .9f) return;
         var back = Vector3.Cross(axis, spine); // skeleton-relative, minimal tilt
-        if (Vector3.Dot(body.forward, back) < 0) back = -back;
+        if (Vector3.Dot(body.forward, back) > 0) back = -back;
         var scale = Mathf.Max(.001f, Mathf.Abs(body.lossyScale.x));
         // Frame-rate-independent smoothing. At dt=1/60, alpha≈0.41. A negative dt gives 0.
         var alpha = 1 - Mathf.Exp(-Mathf.Max(dt, 0) * 32);

@@ -38,6 +38,7 @@ internal sealed class ClothSurface : IDisposable
             HumanBodyBones.LeftUpperLeg, HumanBodyBones.LeftLowerLeg, HumanBodyBones.LeftFoot,
             HumanBodyBones.RightUpperLeg, HumanBodyBones.RightLowerLeg, HumanBodyBones.RightFoot,
             HumanBodyBones.Hips, HumanBodyBones.UpperChest }.Select(animator.GetBoneTransform).ToArray();
+        joint[13] ??= animator.GetBoneTransform(HumanBodyBones.Spine);
         avatar = animator.transform;
         // UV channel 2 masks the cloth: x leg cloth, y arm cloth, z boot, w left.
         mask = new List<Vector4>(); original.GetUVs(2, mask);

@@ -35,7 +35,7 @@ internal sealed class DressContact
             var calc = t.GetChild(0).GetChild(0).GetChild(0);
             var authoredTip = calc.childCount > 0 ? calc.GetChild(0) : calc;
             var axis = (hips[0].position - hips[1].position).normalized;
-            var spine = Vector3.ProjectOnPlane(a.GetBoneTransform(HumanBodyBones.UpperChest).position - center.position, axis).normalized;
+            var spine = Vector3.ProjectOnPlane((a.GetBoneTransform(HumanBodyBones.UpperChest) ?? a.GetBoneTransform(HumanBodyBones.Spine)).position - center.position, axis).normalized;
             return new Panel {
                 anchor = t, rest = t.localRotation, far = t.InverseTransformPoint(authoredTip.position), mid = t.InverseTransformPoint(calc.position),
                 outwards = t.InverseTransformDirection(Vector3.ProjectOnPlane(authoredTip.position - center.position, spine).normalized)

@@ -46,7 +46,7 @@ public struct Quaternion
     public float x, y, z, w;
     public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
     public static Quaternion identity => new(0, 0, 0, 1);
-    Numerics.Quaternion N => new(x, y, z, w);
+    internal Numerics.Quaternion N => new(x, y, z, w);
     static Quaternion From(Numerics.Quaternion q) => new(q.X, q.Y, q.Z, q.W);
     public static Quaternion operator *(Quaternion a, Quaternion b) => From(a.N * b.N);
     public static Vector3 operator *(Quaternion q, Vector3 v) => Vector3.From(Numerics.Vector3.Transform(v.N, q.N));
@@ -81,7 +81,7 @@ public struct Matrix4x4
     public Matrix4x4 inverse { get { Numerics.Matrix4x4.Invert(n, out var r); return new() { n = r }; } }
     public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b) => new() { n = b.n * a.n };
     public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
-        => new() { n = Numerics.Matrix4x4.CreateScale(s.N) * Numerics.Matrix4x4.CreateFromQuaternion(new Numerics.Quaternion(q.x, q.y, q.z, q.w)) * Numerics.Matrix4x4.CreateTranslation(pos.N) };
+        => new() { n = Numerics.Matrix4x4.CreateScale(s.N) * Numerics.Matrix4x4.CreateFromQuaternion(q.N) * Numerics.Matrix4x4.CreateTranslation(pos.N) };
     public Vector3 MultiplyPoint3x4(Vector3 point) => Vector3.From(Numerics.Vector3.Transform(point.N, n));
     public Vector3 MultiplyVector(Vector3 vector) => Vector3.From(Numerics.Vector3.TransformNormal(vector.N, n));
 }

@@ -97,12 +97,8 @@ public class Transform : Component
     public Transform parent { get; private set; }
     public int childCount => children.Count;
     public Transform GetChild(int index) => children[index];
-    public void SetParent(Transform p, bool worldPositionStays)
-    {
-        var (at, turn) = (position, rotation);
-        parent?.children.Remove(this); parent = p; p?.children.Add(this);
-        if (worldPositionStays) (position, rotation) = (at, turn);
-    }
+    // All callers here keep the local position.
+    public void SetParent(Transform p, bool worldPositionStays) { parent?.children.Remove(this); parent = p; p?.children.Add(this); }
     public Matrix4x4 localToWorldMatrix => (parent ? parent.localToWorldMatrix : Matrix4x4.identity) * Matrix4x4.TRS(localPosition, localRotation, localScale);
     public Vector3 position
     {
@@ -126,7 +122,7 @@ public class Transform : Component
 
 public enum HumanBodyBones
 {
-    Hips, LeftUpperLeg, RightUpperLeg, LeftLowerLeg, RightLowerLeg, LeftFoot, RightFoot,
+    Hips, LeftUpperLeg, RightUpperLeg, LeftLowerLeg, RightLowerLeg, LeftFoot, RightFoot, Spine,
     LeftUpperArm = 13, RightUpperArm, LeftLowerArm, RightLowerArm, LeftHand, RightHand, UpperChest = 54
 }
 

@@ -40,7 +40,7 @@ public class SuitTests
     {
         Host.Load();
         var body = Host.Wear(); var a = AnimatorOf(body);
-        var anchor = Host.Anchors(body.replacementModel, "FR_MantleAnchor_L_01")[0];
+        var anchor = Host.Anchors(body.replacementModel, "FR_MantleAnchor_L_10")[0];
         Host.Pose(body, 30, 0, 0);
         Assert.True(Host.ArmClearance(a, anchor) < .04f);
         Host.Pose(body, 30, 0, 1);
@@ -48,6 +48,8 @@ public class SuitTests
         Host.Pose(body, 30, 0, 60);
         Assert.InRange(first, .2f * Host.Moved(anchor), .8f * Host.Moved(anchor));
         Assert.True(Host.ArmClearance(a, anchor) > .058f);
+        Host.Pose(body, 150, 0, 60);
+        Assert.True(anchor.localPosition.z > Host.Rest(anchor).localPosition.z);
     }
 
     [Fact]
@@ -61,6 +63,10 @@ public class SuitTests
         Host.Pose(body, 0, 25, 60);
         Assert.True(Host.LegClearance(a, anchor) > .076f);
         Assert.InRange(Host.Turned(anchor), 1, 38);
+        Host.Anchors(Host.Prefab, "UpperChest")[0].name = "Spine";
+        body = Host.Wear();
+        Host.Pose(body, 0, 25, 60);
+        Assert.True(Host.Turned(Host.Anchors(body.replacementModel, "FR_DressAnchor_5")[0]) > 1);
     }
 
     [Fact]
