@@ -113,25 +113,25 @@ internal sealed class ClothSurface : IDisposable
             // never build up across frames.
             var bindVertex = rest[i]; vertices[i] = bindVertex;
             var objectToWorld = VertexPose(i);
-            var torso = objectToWorld.MultiplyPoint3x4(bindVertex);
+            var world = objectToWorld.MultiplyPoint3x4(bindVertex);
             // Skips vertices more than 2*scale from joint 12.
-            if (!Finite(torso) || (torso - joint[12].position).sqrMagnitude > 4 * scale * scale) continue;
-            var d = mask[i]; bool left = d.y > d.x;
+            if (!Finite(world) || (world - joint[12].position).sqrMagnitude > 4 * scale * scale) continue;
+            var d = mask[i]; bool sleeve = d.y > d.x;
             var outward = Vector3.ProjectOnPlane(avatar.right * bindVertex.x + avatar.forward * (-bindVertex.y - .035f), up).normalized;
-            if (outward.sqrMagnitude < .5f) outward = Vector3.ProjectOnPlane(torso - (left ? joint[13] : joint[12]).position, up).normalized;
+            if (outward.sqrMagnitude < .5f) outward = Vector3.ProjectOnPlane(world - (sleeve ? joint[13] : joint[12]).position, up).normalized;
             if (outward.sqrMagnitude < .5f) outward = avatar.forward;
-            if (left) outward = (outward + up * .25f).normalized;
-            var solved = torso;
+            if (sleeve) outward = (outward + up * .25f).normalized;
+            var solved = world;
             // Three passes over every segment catch a push off one capsule that lands inside
             // another.
-            for (int pass = 0; pass < 3; pass++) foreach (var seg in left ? arm : leg)
+            for (int pass = 0; pass < 3; pass++) foreach (var seg in sleeve ? arm : leg)
                 solved = SurfaceSolve.Project(solved, outward, seg, .017f * scale);
             // A near-singular pose matrix could not be inverted back to mesh space.
-            if ((solved - torso).sqrMagnitude < 1e-9f || Mathf.Abs(objectToWorld.determinant) < 1e-5f) continue;
+            if ((solved - world).sqrMagnitude < 1e-9f || Mathf.Abs(objectToWorld.determinant) < 1e-5f) continue;
             // Weight ramps from 0 at mask 0.08 to 1 at 0.50.
             float w = Mathf.SmoothStep(0, 1, Mathf.InverseLerp(.08f, .50f, Mathf.Max(d.x, d.y)));
-            var delta = Vector3.ClampMagnitude(solved - torso, .24f * scale) * w;
-            var next = objectToWorld.inverse.MultiplyPoint3x4(torso + delta);
+            var delta = Vector3.ClampMagnitude(solved - world, .24f * scale) * w;
+            var next = objectToWorld.inverse.MultiplyPoint3x4(world + delta);
             // Rejects results more than 0.6 mesh units from the bind position.
             if (!Finite(next) || (next - bindVertex).sqrMagnitude > .36f) continue;
             vertices[i] = next; count++;
