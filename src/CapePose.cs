@@ -92,21 +92,21 @@ internal sealed class CapePose
             var inward = s == 0 ? axis : -axis;
             float shrug = Vector3.Dot(armDir, spine);
             // 0 below a shrug of -0.87 and 1 above 0.52, with an eased ramp between.
-            float headI = Mathf.SmoothStep(0, 1, Mathf.InverseLerp(-.87f, .52f, shrug));
+            float raise = Mathf.SmoothStep(0, 1, Mathf.InverseLerp(-.87f, .52f, shrug));
             bool high = q.index == 4 || q.index == 7;
             var parentTransform = q.t.parent;
             var rawTip = parentTransform.TransformPoint(q.tipParent);
             var preferred = q.index == 1 ? back : q.index == 10 ? -back : inward;
             var outDir = Vector3.ProjectOnPlane(spine * .7f + preferred * .77f, armDir).normalized;
             if (outDir.sqrMagnitude < .1f) outDir = inward;
-            float bone = .059f * scale, faceClear = .057f * scale;
+            float bone = .059f * scale, forearm = .057f * scale;
             var request = Vector3.Lerp(shoulder, elbow, q.index == 7 ? .77f : q.index == 4 ? .57f : .3f)
                         + outDir * (bone + .02f * scale);
             // The tip is blended toward the request, pushed off the upper arm and then the
             // forearm, and the offset is capped at 0.34*scale.
             var wanted = Vector3.ClampMagnitude(
-                Away(Away(Vector3.Lerp(rawTip, request, headI * (high ? .84f : .44f)),
-                          shoulder, elbow, bone, outDir), elbow, wrist, faceClear, outDir) - rawTip,
+                Away(Away(Vector3.Lerp(rawTip, request, raise * (high ? .84f : .44f)),
+                          shoulder, elbow, bone, outDir), elbow, wrist, forearm, outDir) - rawTip,
                 .34f * scale);
             // The offset goes into parent space so it can add to the rest position. Rotation is
             // reset to rest every frame.
