@@ -32,12 +32,12 @@ internal sealed class DressContact
         panels = a.GetComponentsInChildren<Transform>(true).Where(t => t.name.StartsWith("FR_DressAnchor_")).Select(t =>
         {
             // Each anchor must have at least three levels of first children.
-            var calc = t.GetChild(0).GetChild(0).GetChild(0);
-            var authoredTip = calc.childCount > 0 ? calc.GetChild(0) : calc;
+            var middle = t.GetChild(0).GetChild(0).GetChild(0);
+            var authoredTip = middle.childCount > 0 ? middle.GetChild(0) : middle;
             var axis = (hips[0].position - hips[1].position).normalized;
             var spine = Vector3.ProjectOnPlane((a.GetBoneTransform(HumanBodyBones.UpperChest) ?? a.GetBoneTransform(HumanBodyBones.Spine)).position - center.position, axis).normalized;
             return new Panel {
-                anchor = t, rest = t.localRotation, far = t.InverseTransformPoint(authoredTip.position), mid = t.InverseTransformPoint(calc.position),
+                anchor = t, rest = t.localRotation, far = t.InverseTransformPoint(authoredTip.position), mid = t.InverseTransformPoint(middle.position),
                 outwards = t.InverseTransformDirection(Vector3.ProjectOnPlane(authoredTip.position - center.position, spine).normalized)
             };
         }).ToArray();
